@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+
+namespace Kingdee.BOS.Schedule.Core
+{
+    /// <summary>
+    /// Chooses a handler from the ending of the request path. Any other path gets null, which the
+    /// caller answers with 404.
+    /// </summary>
+    public static class HandlerFactory
+    {
+        public static HttpHandlerBase CreateHandler(HttpListenerContext ctx)
+        {
+            HttpHandlerBase handler = null;
+
+            if (ctx.Request.Url.AbsolutePath.EndsWith(".kcapi", StringComparison.CurrentCultureIgnoreCase))
+            {
+                return GetHandler<ReqHandler>();
+            }
+
+            // A ".rar?" match looks for a query marker inside AbsolutePath.
+            if (ctx.Request.Url.AbsolutePath.EndsWith(".zip", StringComparison.CurrentCultureIgnoreCase) ||
+                ctx.Request.Url.AbsolutePath.IndexOf(".rar?",
+                    StringComparison.CurrentCultureIgnoreCase) > -1 ||
+                ctx.Request.Url.AbsolutePath.EndsWith(".7z", StringComparison.CurrentCultureIgnoreCase))
+            {
+                return GetHandler<ZipHandler>();
+            }
+            return handler;
+        }
+
+        private static Dictionary<Type, HttpHandlerBase> instances = new Dictionary<Type, HttpHandlerBase>();
+
+        /// <summary>
+        /// Handlers are cached one per type. A reusable cached instance is returned without taking
+        /// the lock. A non-reusable one still falls into the lock and gets the same cached instance
+        /// back.
+        /// </summary>
+        private static HttpHandlerBase GetHandler<T>() where T : HttpHandlerBase
+        {
+            // This is null for any class T, so it matters only if neither branch assigns a
+            // handler.
+            HttpHandlerBase handler = (HttpHandlerBase)default(T);
+
+            if (instances.ContainsKey(typeof(T)))
+            {
+                handler = instances[typeof(T)];
+                if (handler.IsReusable)
+                {
+                    return handler;
+                }
+            }
+
+            lock (instances)
+            {
+                if (instances.ContainsKey(typeof(T)))
+                {
+                    handler = instances[typeof(T)];
+                }
+                else
+                {
+                    handler = (HttpHandlerBase)Activator.CreateInstance<T>();
+                    instances.Add(typeof(T), handler);
+                }
+            }
+            return handler;
+        }
+
+
+    }
+}
