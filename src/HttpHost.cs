@@ -100,7 +100,7 @@ namespace Kingdee.BOS.Schedule.Core
                 // it after this process releases the certificate.
                 X509Certificate2 cert2 = new X509Certificate2(certBytes, certPwd, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
                 stMy = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                stMy.Open(OpenFlags.MaxAllowed);
+                stMy.Open(OpenFlags.ReadWrite);
                 // The certificate is removed and then re-added in both the personal and root
                 // stores, so a restart does not leave duplicates.
                 stMy.Remove(cert2);
@@ -108,7 +108,7 @@ namespace Kingdee.BOS.Schedule.Core
 
 
                 stRoot = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
-                stRoot.Open(OpenFlags.MaxAllowed);
+                stRoot.Open(OpenFlags.ReadWrite);
                 stRoot.Remove(cert2);
                 stRoot.Add(cert2);
             }
