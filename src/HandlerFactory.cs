@@ -19,10 +19,8 @@ namespace Kingdee.BOS.Schedule.Core
                 return GetHandler<ReqHandler>();
             }
 
-            // A ".rar?" match looks for a query marker inside AbsolutePath.
             if (ctx.Request.Url.AbsolutePath.EndsWith(".zip", StringComparison.CurrentCultureIgnoreCase) ||
-                ctx.Request.Url.AbsolutePath.IndexOf(".rar?",
-                    StringComparison.CurrentCultureIgnoreCase) > -1 ||
+                ctx.Request.Url.AbsolutePath.EndsWith(".rar", StringComparison.CurrentCultureIgnoreCase) ||
                 ctx.Request.Url.AbsolutePath.EndsWith(".7z", StringComparison.CurrentCultureIgnoreCase))
             {
                 return GetHandler<ZipHandler>();
