@@ -884,15 +884,15 @@ namespace Kingdee.BOS.Schedule.Core
         }
 
         /// <summary>
-        /// This returns the last month step that is not after now, not the first one after it. For
-        /// example, next=Jan 5, now=Mar 10, step 1 gives Mar 5, which is still in the past.
+        /// This returns the first month step after now. For example, next=Jan 5, now=Mar 10, step 1
+        /// gives Apr 5.
         /// </summary>
         private DateTime GetRecursiveNextTime(DateTime nextTime, int intervalMonth)
         {
             DateTime dateTime = nextTime.AddMonths(intervalMonth);
             if (dateTime > DateTime.Now)
             {
-                return nextTime;
+                return dateTime;
             }
             return GetRecursiveNextTime(dateTime, intervalMonth);
         }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using Kingdee.BOS;
 using StubServer;
@@ -46,6 +47,27 @@ namespace Tests
             }
             return condition();
         }
+
+        /// <summary>Calls a member the job keeps to itself, as the job's own code does.</summary>
+        public static object Call(object target, string method, params object[] args)
+        {
+            MethodInfo info = null;
+            for (Type type = target.GetType(); info == null; type = type.BaseType)
+            {
+                info = type.GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)
+                    .FirstOrDefault(m => m.Name == method && m.GetParameters().Length == args.Length);
+            }
+            try
+            {
+                return info.Invoke(target, args);
+            }
+            catch (TargetInvocationException ex)
+            {
+                throw ex.InnerException;
+            }
+        }
+
+        public static FieldInfo Field(Type type, string name) => type.GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic);
 
         public static string[] LinesWith(string text)
         {
