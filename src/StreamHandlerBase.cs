@@ -40,6 +40,7 @@ namespace Kingdee.BOS.Schedule.Core
             if (fi != null && fi.Exists)
             {
                 long doneSize = 0;
+                ctx.Response.StatusCode = 200;
                 ctx.Response.ContentType = GetContentType();
                 OnAddHeader(ctx);
                 ctx.Response.ContentLength64 = fi.Length;
@@ -61,7 +62,6 @@ namespace Kingdee.BOS.Schedule.Core
                 {
                     Console.WriteLine("head");
                 }
-                ctx.Response.StatusCode = 200;
             }
             else
             {
