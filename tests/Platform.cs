@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Kingdee.BOS;
 using StubServer;
@@ -25,6 +26,9 @@ namespace Tests
             server.Start(url);
             KDConfiguration.Current.ManagementSiteUrl = KDConfiguration.Current.ComputeSiteUrl = KDConfiguration.Current.FlowStorageUsedUrl = url;
             KDConfiguration.Current.FileConvertServiceJobPort = FreePort();
+            // As the program does at start, before a request decodes a URL: on Mono, System.Web's
+            // decoder puts its own configuration system in place, which lacks the program's section.
+            RuntimeHelpers.RunClassConstructor(typeof(Kingdee.BOS.Schedule.Core.ConfigManager).TypeHandle);
             return server;
         }
 

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using System.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -213,18 +212,20 @@ namespace StubServer
         {
             if (path == "gateway/auth2/getAccessToken")
             {
-                var form = HttpUtility.ParseQueryString(body);
-                string secret = (string)Data["GatewayApps"][form["appId"] ?? ""];
-                string text = $"appId={form["appId"]}&nonce={form["nonce"]}&type={form["type"]}&secret={secret}".ToUpperInvariant();
+                Dictionary<string, string> form = body.Split('&').Select(pair => pair.Split(new[] { '=' }, 2))
+                    .ToDictionary(pair => pair[0], pair => pair.Length > 1 ? Uri.UnescapeDataString(pair[1].Replace('+', ' ')) : "");
+                form.TryGetValue("appId", out string appId);
+                string secret = (string)Data["GatewayApps"][appId ?? ""];
+                string text = $"appId={appId}&nonce={form["nonce"]}&type={form["type"]}&secret={secret}".ToUpperInvariant();
                 string sign = string.Concat(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
                 if (secret == null || sign != form["sign"])
                 {
-                    Print($"getAccessToken refused to {form["appId"]}: the sign does not match");
+                    Print($"getAccessToken refused to {appId}: the sign does not match");
                     return new JObject { ["code"] = 1, ["message"] = "invalid sign" };
                 }
                 string issued = Guid.NewGuid().ToString("N");
                 _tokens.Add(issued);
-                Print($"getAccessToken granted to {form["appId"]}");
+                Print($"getAccessToken granted to {appId}");
                 return new JObject { ["code"] = 0, ["accessToken"] = issued, ["expireIn"] = 7200 };
             }
             if (!_tokens.Contains(token ?? ""))
