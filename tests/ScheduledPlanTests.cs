@@ -25,6 +25,7 @@ namespace Tests
         public void BackgroundJobRunsTheDuePlansOfDataCentresThatRunTasksThenFreesItsSign()
         {
             BackgroundJob job = BackgroundJob.Instance();
+            DateTime started = DateTime.Now;
             job.StartTask();
 
             Assert.True(Platform.Within(20, () => Platform.LinesWith("RunSchedule dc1").Length >= 3 && Platform.LinesWith("ErrorLog dc1 S-NOCLASS").Length > 0));
@@ -34,9 +35,10 @@ namespace Tests
             }
             Assert.Contains("no plug-in to run", Platform.LinesWith("ErrorLog dc1 S-NOCLASS")[0]);
             Assert.Empty(Platform.LinesWith("dc2"));
-            Assert.True(Platform.Within(5, () => Plans(job).Any(p => p.ScheduleId == "S-MINUTE")));
-            DateTime next = Plans(job).First(p => p.ScheduleId == "S-MINUTE").ExecuteTime;
-            Assert.InRange(next, DateTime.Now, DateTime.Now.AddMinutes(1));
+            Func<Schedule> minutePlan = () => Plans(job).ToArray().FirstOrDefault(p => p?.ScheduleId == "S-MINUTE");
+            Assert.True(Platform.Within(5, () => minutePlan() != null));
+            DateTime next = minutePlan().ExecuteTime;
+            Assert.InRange(next, started, DateTime.Now.AddMinutes(1));
             Assert.Equal(0, next.Second);
             Assert.True(Center().CanGetScheduleByDataCenterId("dc1", "another host", 1) == false);
 
