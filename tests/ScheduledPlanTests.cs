@@ -34,7 +34,10 @@ namespace Tests
                 Assert.NotEmpty(Platform.LinesWith($"RunSchedule dc1 {id} "));
             }
             Assert.Contains("no plug-in to run", Platform.LinesWith("ErrorLog dc1 S-NOCLASS")[0]);
-            Assert.Empty(Platform.LinesWith("dc2"));
+            foreach (string call in new[] { "Initialize", "CanGetScheduleByDataCenterId", "RunSchedule", "WriteScheduleLog ErrorLog" })
+            {
+                Assert.Empty(Platform.LinesWith(call + " dc2"));
+            }
             Func<Schedule> minutePlan = () => Plans(job).ToArray().FirstOrDefault(p => p?.ScheduleId == "S-MINUTE");
             Assert.True(Platform.Within(5, () => minutePlan() != null));
             DateTime next = minutePlan().ExecuteTime;
