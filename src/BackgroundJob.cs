@@ -842,13 +842,13 @@ namespace Kingdee.BOS.Schedule.Core
                     break;
 
                 case ExecuteIntervalUnit.Month:
-                    // For months and years the configured ExecuteInterval is ignored here; the
-                    // catch-up steps by 1 or 12 months.
-                    num2 = 1;
+                    // Months and years catch up by the plan's own ExecuteInterval: that many months,
+                    // or that many times 12 months.
+                    num2 = schedule.ExecuteInterval;
                     break;
 
                 case ExecuteIntervalUnit.Year:
-                    num2 = 12;
+                    num2 = schedule.ExecuteInterval * 12;
                     break;
 
                 case ExecuteIntervalUnit.CRONTriggerExpression:

@@ -112,6 +112,7 @@ namespace Tests
 
             DateTime monthStart = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
             Assert.Equal(monthStart.AddMonths(1), NextTime(Plan(ExecuteIntervalUnit.Month, 1, monthStart.AddMonths(-3))));
+            Assert.Equal(monthStart.AddMonths(2), NextTime(Plan(ExecuteIntervalUnit.Month, 3, monthStart.AddMonths(-4))));
 
             DateTime? cron = NextTime(Plan(ExecuteIntervalUnit.CRONTriggerExpression, 0, DateTime.Now.AddDays(-3), "0 0/5 * * * ?"));
             Assert.InRange(cron.Value, DateTime.Now, DateTime.Now.AddMinutes(5));
