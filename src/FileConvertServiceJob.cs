@@ -32,6 +32,7 @@ namespace Kingdee.BOS.Schedule.Core
             try
             {
                 JobLog("FileConvertServiceJob start Job.");
+                this._isStop = false;
                 FileConvertListen();
             }
             catch (Exception ex)
@@ -51,13 +52,14 @@ namespace Kingdee.BOS.Schedule.Core
         public void Dispose()
         {
             this._isStop = true;
+            this._socket?.Close();
         }
 
         private void FileConvertListen()
         {
             // Set up the TCP listener.
             this._socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            var ip = IPAddress.Parse("0.0.0.0");
+            var ip = IPAddress.Loopback;
             var ipEndPoint = new IPEndPoint(ip, KDConfiguration.Current.FileConvertServiceJobPort);
             this._socket.Bind(ipEndPoint);
             // Start listening...
@@ -131,7 +133,7 @@ namespace Kingdee.BOS.Schedule.Core
         {
             FileServiceResult result = new FileServiceResult();
             result.Success = true;
-            var extension = sourceFilePath.Substring(sourceFilePath.LastIndexOf(".", StringComparison.OrdinalIgnoreCase));
+            var extension = Path.GetExtension(sourceFilePath);
             DocumentType documentType = DocumentTypeHelper.GetDocumentType(extension);
             IFileConverter converter;
             string message;

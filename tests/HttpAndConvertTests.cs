@@ -133,6 +133,7 @@ namespace Tests
             JObject refused = SendOverTcp(port, Path.ChangeExtension(source, ".xyz"), target + ".pdf");
             FileConvertServiceJob.Instance.StopTask();
 
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port).Close());
             Assert.True((bool)converted["Success"]);
             Assert.StartsWith("%PDF", File.ReadAllText(target));
             Assert.False((bool)refused["Success"]);
