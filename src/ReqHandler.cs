@@ -78,7 +78,7 @@ namespace Kingdee.BOS.Schedule.Core
                     }
                     if (!string.IsNullOrWhiteSpace(reqBody))
                     {
-                        if (ctx.Request.ContentType.Equals("application/json"))
+                        if (ctx.Request.ContentType != null && ctx.Request.ContentType.StartsWith("application/json", StringComparison.OrdinalIgnoreCase))
                         {
                             param.Add(reqBody);
                         }
@@ -90,12 +90,12 @@ namespace Kingdee.BOS.Schedule.Core
                             {
                                 string[] str = str_arr[i].Split('=');
                                 if (str.Length == 2)
-                                    values.Add(str[0], str[1]);
+                                    values[str[0]] = str[1];
                             }
                             foreach (ParameterInfo p in infs)
                             {
                                 if (values.ContainsKey(p.Name))
-                                    param.Add(ConvertToParam(p, values[p.Name]));
+                                    param.Add(ConvertToParam(p, HttpUtility.UrlDecode(values[p.Name], Encoding.UTF8)));
                             }
                         }
                     }
@@ -138,8 +138,9 @@ namespace Kingdee.BOS.Schedule.Core
                     if (ex.InnerException != null)
                     {
                         BOS.Log.Logger.Error(Resource.SubSystemType.SCHEDULE.ToString(), "Reflection Error", ex.InnerException);
-                        BOS.Log.Logger.Error(Resource.SubSystemType.SCHEDULE.ToString(), "Invoke Error", ex);
                     }
+                    BOS.Log.Logger.Error(Resource.SubSystemType.SCHEDULE.ToString(), "Invoke Error", ex);
+                    throw ex.InnerException ?? ex;
                 }
             }
             catch (Exception ex)
@@ -203,7 +204,6 @@ namespace Kingdee.BOS.Schedule.Core
         /// <returns>对象，根据函数中的入参类型对应</returns>
         private object ConvertToParam(ParameterInfo p, string val)
         {
-            val = HttpUtility.UrlDecode(val, Encoding.UTF8);
             if (p.ParameterType.Name == "String")
             {
                 return val;

@@ -75,6 +75,21 @@ namespace Tests
         }
 
         [Fact]
+        public void AFailingConversionAnswersCode2AndAPostWithoutContentTypeIsReadAsAForm()
+        {
+            string source = TextFile("http-missing-folder");
+            string target = Path.Combine(Path.GetTempPath(), "no-such-folder", "x.pdf");
+            JObject failed = JObject.Parse(Answer(Client.GetAsync($"Convert.kcapi?convertType=0&sourceFilePath={Uri.EscapeDataString(source)}&targetFilePath={Uri.EscapeDataString(target)}").Result));
+            ByteArrayContent form = new ByteArrayContent(Encoding.UTF8.GetBytes("convertType=0&sourceFilePath=/tmp/x.xyz&targetFilePath=/tmp/x.pdf"));
+            JObject posted = JObject.Parse(Answer(Client.PostAsync("Convert.kcapi", form).Result));
+
+            Assert.Equal(2, (int)failed["Code"]);
+            Assert.Contains("no-such-folder", (string)failed["Message"]);
+            Assert.False((bool)posted["Success"]);
+            Assert.Contains("获取PDF转换器失败", (string)posted["Message"]);
+        }
+
+        [Fact]
         public void ArchivesBesideTheProgramComeBackWhole()
         {
             byte[] content = Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray();
