@@ -98,11 +98,12 @@ namespace Kingdee.BOS.Schedule.Core
                 }
                 // The key is stored in the machine key set and persisted so the listener can use
                 // it after this process releases the certificate.
-                X509Certificate2 cert2 = new X509Certificate2(certBytes, certPwd, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
+                X509Certificate2 cert2 = new X509Certificate2(certBytes, certPwd, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
                 stMy = new X509Store(StoreName.My, StoreLocation.LocalMachine);
                 stMy.Open(OpenFlags.ReadWrite);
-                // The certificate is removed and then re-added in both the personal and root
-                // stores, so a restart does not leave duplicates.
+                // The certificate is removed and then re-added in the personal store, so a restart
+                // does not leave duplicates. Its key ships with the program, so it is only removed
+                // from the root store, never trusted there.
                 stMy.Remove(cert2);
                 stMy.Add(cert2);
 
@@ -110,7 +111,6 @@ namespace Kingdee.BOS.Schedule.Core
                 stRoot = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
                 stRoot.Open(OpenFlags.ReadWrite);
                 stRoot.Remove(cert2);
-                stRoot.Add(cert2);
             }
             //获取安装包AssemblyInfo.cs里的APPID
             var result = Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(GuidAttribute));
@@ -119,8 +119,8 @@ namespace Kingdee.BOS.Schedule.Core
             string domain = "localhost";
             string ip = "0.0.0.0";
 
-            X509Certificate2Collection cers = stRoot.Certificates;
-            // The SSL binding uses the first root-store certificate whose subject contains
+            X509Certificate2Collection cers = stMy.Certificates;
+            // The SSL binding uses the first personal-store certificate whose subject contains
             // "CN=localhost". If there is none, no binding is made.
             X509Certificate2Collection col = cers.Find(X509FindType.FindBySubjectName, domain, false);
             foreach (X509Certificate2 cer in col)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Kingdee.BOS;
 using Kingdee.BOS.Schedule.Core;
@@ -87,6 +88,34 @@ namespace Tests
             Assert.Contains("no-such-folder", (string)failed["Message"]);
             Assert.False((bool)posted["Success"]);
             Assert.Contains("获取PDF转换器失败", (string)posted["Message"]);
+        }
+
+        [Fact]
+        public void TheHostsCertificateIsNotMadeATrustedRoot()
+        {
+            X509Certificate2 cert;
+            using (Stream stream = typeof(HttpHost).Assembly.GetManifestResourceStream("Kingdee.BOS.Schedule.Core.WinServiceCert.p12"))
+            {
+                byte[] bytes = new byte[stream.Length];
+                stream.Read(bytes, 0, bytes.Length);
+                cert = new X509Certificate2(bytes, "");
+            }
+            Func<StoreName, bool> holds = name =>
+            {
+                X509Store store = new X509Store(name, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.ReadOnly);
+                try
+                {
+                    return store.Certificates.Find(X509FindType.FindByThumbprint, cert.Thumbprint, false).Count > 0;
+                }
+                finally
+                {
+                    store.Close();
+                }
+            };
+
+            Assert.True(Platform.Within(10, () => holds(StoreName.My)));
+            Assert.False(holds(StoreName.Root));
         }
 
         [Fact]
