@@ -460,9 +460,9 @@ namespace Kingdee.BOS.Schedule.Core
 
         public void Dispose()
         {
-            // This only sets the flag. The timer is not disposed here, so callbacks keep being
-            // scheduled.
+            // Disposing the timer stops further callbacks. StartTask makes a new one.
             this._isStop = true;
+            _executeTimer?.Dispose();
         }
     }
 }

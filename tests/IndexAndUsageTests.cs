@@ -121,6 +121,29 @@ namespace Tests
         }
 
         [Fact]
+        public void FlowStorageJobStoppedBeforeItsFirstTickNeverRuns()
+        {
+            StringWriter console = new StringWriter();
+            TextWriter original = Console.Out;
+            lock (Server.Data) Server.Data["PublicCloud"] = false;
+            Console.SetOut(console);
+            try
+            {
+                FlowStorageJob.Instance.StartTask();
+                FlowStorageJob.Instance.StopTask();
+                System.Threading.Thread.Sleep(2000);
+            }
+            finally
+            {
+                Console.SetOut(original);
+                lock (Server.Data) Server.Data["PublicCloud"] = true;
+            }
+            Assert.Contains("FlowStorageJob: start Job", console.ToString());
+            Assert.DoesNotContain("isDeployAsPublicCloud", console.ToString());
+            Assert.DoesNotContain("0-4点不执行", console.ToString());
+        }
+
+        [Fact]
         public void FlowStorageAsksNothingOfTheGatewayWhenNotPublicCloud()
         {
             int asked = Platform.LinesWith("getAccessToken").Length;
