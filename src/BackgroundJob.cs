@@ -10,6 +10,7 @@ using Kingdee.BOS.Util;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.DataCenterInfo;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
@@ -40,7 +41,7 @@ namespace Kingdee.BOS.Schedule.Core
 
 		private string _serviceUrl;
 
-		private Dictionary<string, Context> _contextList;
+		private ConcurrentDictionary<string, Context> _contextList;
 
 		private List<Kingdee.BOS.Core.Schedule> _scheduleList;
 
@@ -65,7 +66,7 @@ namespace Kingdee.BOS.Schedule.Core
 		protected BackgroundJob()
 		{
             // Data centre ids are matched ignoring case.
-            _contextList = new Dictionary<string, Context>(StringComparer.InvariantCultureIgnoreCase);
+            _contextList = new ConcurrentDictionary<string, Context>(StringComparer.InvariantCultureIgnoreCase);
 			_config = ConfigManager.Configuration;
 			_scheduleList = new List<Kingdee.BOS.Core.Schedule>();
 			_executeQueue = new Queue<Queue<Kingdee.BOS.Core.Schedule>>();
@@ -298,10 +299,10 @@ namespace Kingdee.BOS.Schedule.Core
 							{
 								JobLog(string.Format("自动异常恢复 => 帐套：{0}，未勾选允许执行计划", dataCenter.Id));
 							}
-							else if (_contextList.ContainsKey(dataCenter.Id))
+							else if (_contextList.TryGetValue(dataCenter.Id, out Context context))
 							{
 								scheduleServiceProxy.HostURL = computeSiteUrl;
-								scheduleServiceProxy.UpdateAutoRecoverSchedules(_contextList[dataCenter.Id]);
+								scheduleServiceProxy.UpdateAutoRecoverSchedules(context);
 							}
 							else
 							{

@@ -118,10 +118,10 @@ namespace Kingdee.BOS.Schedule.Core
                         var metaPagingInfos = proxy.GetMetaTasks(context);
                         foreach (var info in metaPagingInfos)
                         {
-                            // A meta task is skipped if a queued task for the same form is still
-                            // at status 0. Tasks for that form with other statuses do not block
-                            // it.
-                            if (! _metaDtsTasks.Any(a => a.FormId == info.FormId && a.TaskStatus == 0))
+                            // A meta task is skipped if a queued task for the same form and data
+                            // center is still at status 0. Tasks for that form with other statuses
+                            // do not block it.
+                            if (! _metaDtsTasks.Any(a => a.FormId == info.FormId && a.Context == context && a.TaskStatus == 0))
                             {
                                 info.Context = context;
                                 _metaDtsTasks.Enqueue(info);
@@ -132,9 +132,9 @@ namespace Kingdee.BOS.Schedule.Core
                         var dataPagingInfos = proxy.GetDataTasks(context);
                         foreach (var info in dataPagingInfos)
                         {
-                            // Only one data task per form is queued at a time, whatever its
-                            // status.
-                            if (!_dataDtsTasks.Any(a => a.FormId == info.FormId))
+                            // Only one data task per form and data center is queued at a time,
+                            // whatever its status.
+                            if (!_dataDtsTasks.Any(a => a.FormId == info.FormId && a.Context == context))
                             {
                                 info.Context = context;
                                 _dataDtsTasks.Enqueue(info);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 
@@ -28,7 +29,7 @@ namespace Kingdee.BOS.Schedule.Core
             return handler;
         }
 
-        private static Dictionary<Type, HttpHandlerBase> instances = new Dictionary<Type, HttpHandlerBase>();
+        private static IDictionary<Type, HttpHandlerBase> instances = new ConcurrentDictionary<Type, HttpHandlerBase>();
 
         /// <summary>
         /// Handlers are cached one per type. A reusable cached instance is returned without taking

@@ -30,7 +30,7 @@ namespace Kingdee.BOS.Schedule.Core
         protected override void OnProcess(HttpListenerContext ctx)
         {
             string rootDir = AppDomain.CurrentDomain.BaseDirectory;
-            string requestFile = ctx.Request.Url.AbsolutePath.Replace("/", "\\").TrimStart('\\');
+            string requestFile = Uri.UnescapeDataString(ctx.Request.Url.AbsolutePath).Replace("/", "\\").TrimStart('\\');
             FileInfo fi = GetFileInDirectory(rootDir, requestFile);
             if (fi == null || !fi.Exists)
             {
