@@ -23,7 +23,7 @@ namespace Kingdee.BOS.Schedule.Core
 {
 	public class BackgroundJob : IDisposable
 	{
-		private string _logTitle = ResManager.LoadKDString("后台执行计划", "0021925000007195", SubSystemType.BOS, new object[0]);
+		private string _logTitle = ResManager.LoadKDString("后台执行计划", "0021925000007195", SubSystemType.BOS);
 
 		private string _computeName = string.Empty;
 
@@ -96,10 +96,7 @@ namespace Kingdee.BOS.Schedule.Core
 			}
 			catch(Exception ex)
 			{
-				JobLog(new object[]
-				{
-					"InitComputeInfo Exception",ex
-				});
+				JobLog("InitComputeInfo Exception",ex);
 			}
 		}
 
@@ -115,10 +112,7 @@ namespace Kingdee.BOS.Schedule.Core
 		{
 			try
 			{
-				JobLog(new object[]
-				{
-					ResManager.LoadKDString("开始任务", "0021925000007196", SubSystemType.BOS, new object[0])
-				});
+				JobLog(ResManager.LoadKDString("开始任务", "0021925000007196", SubSystemType.BOS));
 				_initStatusFlag = false;
 				computeSiteUrl = GetValidComputeSiteUrl();
 				JobLog("computeSiteUrl：" + computeSiteUrl);
@@ -138,11 +132,7 @@ namespace Kingdee.BOS.Schedule.Core
 			}
 			catch (Exception ex)
 			{
-                JobLog(new object[]
-				{
-					ResManager.LoadKDString("开始任务出错 \r\n", "0021925000007196", SubSystemType.BOS, new object[0]),
-					ex
-				});
+                JobLog(ResManager.LoadKDString("开始任务出错 \r\n", "0021925000007196", SubSystemType.BOS), ex);
 			}
 		}
 
@@ -153,18 +143,11 @@ namespace Kingdee.BOS.Schedule.Core
 				_isStopTask = true;
 				CancelSign();
 				_backJob.Dispose();
-				JobLog(new object[]
-				{
-					ResManager.LoadKDString("停止任务", "0021925000007197", SubSystemType.BOS, new object[0])
-				});
+				JobLog(ResManager.LoadKDString("停止任务", "0021925000007197", SubSystemType.BOS));
 			}
 			catch (Exception ex)
 			{
-                JobLog(new object[]
-				{
-					ResManager.LoadKDString("停止任务出错 \r\n", "002451030014404", SubSystemType.BOS, new object[0]),
-					ex
-				});
+                JobLog(ResManager.LoadKDString("停止任务出错 \r\n", "002451030014404", SubSystemType.BOS), ex);
 			}
 		}
 
@@ -186,7 +169,7 @@ namespace Kingdee.BOS.Schedule.Core
 						ScanTimer_Callback();
 						// The next scan is counted from the end of this scan, not from its start,
 						// so the period stretches by however long the scan took.
-						_nextScanScheduleTime = DateTime.Now.AddMinutes((double)_config.BackJobCfg.ScheduleInterval);
+						_nextScanScheduleTime = DateTime.Now.AddMinutes(_config.BackJobCfg.ScheduleInterval);
 					}
 					ExecuteTimer_Callback();
 					Thread.Sleep(1000);
@@ -229,38 +212,24 @@ namespace Kingdee.BOS.Schedule.Core
 			}
 			catch (Exception ex)
 			{
-				JobLog(new object[]
-				{
-					ResManager.LoadKDString("执行计划入队出错 \r\n", "002451030014404", SubSystemType.BOS, new object[0]),
-					ex
-				});
+				JobLog(ResManager.LoadKDString("执行计划入队出错 \r\n", "002451030014404", SubSystemType.BOS), ex);
 			}
 		}
 
 		private void ScanTimer_Callback()
 		{
-			JobLog(new object[]
-			{
-				string.Format(ResManager.LoadKDString("-------------帐套扫描开始-------------{0} \r\n", "002451030014407", SubSystemType.BOS, new object[0]), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"))
-			});
+			JobLog(string.Format(ResManager.LoadKDString("-------------帐套扫描开始-------------{0} \r\n", "002451030014407", SubSystemType.BOS), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
 			try
 			{
 				ScanTimerInvoke();
 			}
 			catch (Exception ex)
 			{
-				JobLog(new object[]
-				{
-					ResManager.LoadKDString("-------------帐套扫描错误------------- \r\n", "002451030014410", SubSystemType.BOS, new object[0]),
-					ex
-				});
+				JobLog(ResManager.LoadKDString("-------------帐套扫描错误------------- \r\n", "002451030014410", SubSystemType.BOS), ex);
 			}
 			finally
 			{
-				JobLog(new object[]
-				{
-					string.Format(ResManager.LoadKDString("-------------帐套扫描结束-------------{0} \r\n", "002451030014413", SubSystemType.BOS, new object[0]), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"))
-				});
+				JobLog(string.Format(ResManager.LoadKDString("-------------帐套扫描结束-------------{0} \r\n", "002451030014413", SubSystemType.BOS), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")));
 			}
 		}
 
@@ -284,7 +253,7 @@ namespace Kingdee.BOS.Schedule.Core
 					{
 						List<DataCenter> dataCenters = GetDataCenters();
 						JobLog(string.Format("自动异常恢复 => 获取账套数：{0}", (dataCenters == null) ? 0 : dataCenters.Count));
-						if (dataCenters.IsEmpty<DataCenter>())
+						if (dataCenters.IsEmpty())
 						{
 							return;
 						}
@@ -331,9 +300,9 @@ namespace Kingdee.BOS.Schedule.Core
 				}
 				JobLog("自动异常恢复 => end");
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				JobLog("自动异常恢复异常ExceptionAutoRecoverTimer_Callback:" + ex2.Message + ex2.StackTrace);
+				JobLog("自动异常恢复异常ExceptionAutoRecoverTimer_Callback:" + ex.Message + ex.StackTrace);
 			}
 		}
 		private void ScanTimerInvoke()
@@ -346,48 +315,48 @@ namespace Kingdee.BOS.Schedule.Core
 			List<Kingdee.BOS.Core.Schedule> scheduleList = GetScheduleList();
 			// Keep the previous in-memory list so that execute times advanced locally survive
 			// being replaced by freshly read rows.
-			List<Kingdee.BOS.Core.Schedule> list = new List<Kingdee.BOS.Core.Schedule>();
-			list.AddRange(_scheduleList);
+			List<Kingdee.BOS.Core.Schedule> oldList = new List<Kingdee.BOS.Core.Schedule>();
+			oldList.AddRange(_scheduleList);
 			_scheduleList.Clear();
 			_scheduleList.AddRange(scheduleList);
 			try
 			{
-				Dictionary<string, Kingdee.BOS.Core.Schedule> dictionary = new Dictionary<string, Kingdee.BOS.Core.Schedule>(StringComparer.OrdinalIgnoreCase);
-				List<string> list2 = new List<string>();
-				string text;
-				foreach (Kingdee.BOS.Core.Schedule schedule in list)
+				Dictionary<string, Kingdee.BOS.Core.Schedule> oldSchedules = new Dictionary<string, Kingdee.BOS.Core.Schedule>(StringComparer.OrdinalIgnoreCase);
+				List<string> duplicateKeys = new List<string>();
+				string key;
+				foreach (Kingdee.BOS.Core.Schedule oldSchedule in oldList)
 				{
 					// The key is DBId concatenated with ScheduleId, compared ignoring case. Keys
-					// seen more than once in the old list go into list2 and are never merged,
-					// because it is unclear which old entry is the right one.
-					text = schedule.Context.DBId + schedule.ScheduleId;
-					if (!dictionary.ContainsKey(text))
+					// seen more than once in the old list go into duplicateKeys and are never
+					// merged, because it is unclear which old entry is the right one.
+					key = oldSchedule.Context.DBId + oldSchedule.ScheduleId;
+					if (!oldSchedules.ContainsKey(key))
 					{
-						dictionary[text] = schedule;
+						oldSchedules[key] = oldSchedule;
 					}
 					else
 					{
-						list2.Add(text);
+						duplicateKeys.Add(key);
 					}
 				}
-				foreach (Kingdee.BOS.Core.Schedule schedule2 in _scheduleList)
+				foreach (Kingdee.BOS.Core.Schedule schedule in _scheduleList)
 				{
                     // Schedules whose id starts with "10007" always keep the execute time just
                     // read and are never merged.
-                    if (schedule2.ScheduleId.StartsWith("10007"))
+                    if (schedule.ScheduleId.StartsWith("10007"))
                         continue;
-					text = schedule2.Context.DBId + schedule2.ScheduleId;
-					if (!dictionary.ContainsKey(text) || list2.Contains(text, StringComparer.OrdinalIgnoreCase))
+					key = schedule.Context.DBId + schedule.ScheduleId;
+					if (!oldSchedules.ContainsKey(key) || duplicateKeys.Contains(key, StringComparer.OrdinalIgnoreCase))
 					{
 						continue;
 					}
-					Kingdee.BOS.Core.Schedule schedule3 = dictionary[text];
+					Kingdee.BOS.Core.Schedule oldSchedule = oldSchedules[key];
 					// The old execute time is carried over only when the fresh row is DEAD_SUCCESS
 					// and the old time is later. This stops a finished run from being fired again
 					// within the same interval because the stored time lags behind.
-					if (schedule2.Status == Kingdee.BOS.Core.ScheduleStatus.DEAD_SUCCESS && schedule3 != null && schedule3.ExecuteTime > schedule2.ExecuteTime)
+					if (schedule.Status == Kingdee.BOS.Core.ScheduleStatus.DEAD_SUCCESS && oldSchedule != null && oldSchedule.ExecuteTime > schedule.ExecuteTime)
 					{
-						schedule2.ExecuteTime = schedule3.ExecuteTime;
+						schedule.ExecuteTime = oldSchedule.ExecuteTime;
 					}
 				}
 				JobLog($"获取执行计划 => 一共获取{_scheduleList.Count}条计划 ");
@@ -429,16 +398,16 @@ namespace Kingdee.BOS.Schedule.Core
 					JobLog("停止服务，取消执行计划！");
 					return;
 				}
-				Kingdee.BOS.Core.Schedule schedule2 = _scheduleList[i];
+				Kingdee.BOS.Core.Schedule schedule = _scheduleList[i];
 				// All three bounds are strict. A schedule whose ExecuteTime equals now waits for
 				// the next one-second tick.
-				if (schedule2 != null && currentTime > schedule2.BeginTime && currentTime < schedule2.EndTime && currentTime > schedule2.ExecuteTime)
+				if (schedule != null && currentTime > schedule.BeginTime && currentTime < schedule.EndTime && currentTime > schedule.ExecuteTime)
 				{
 					// The schedule is removed before running and always added back in DoTask's
 					// finally, even when RunSchedule throws. A failing job is therefore
 					// rescheduled instead of being retried every second.
 					_scheduleList.RemoveAt(i);
-					DoTask(schedule2);
+					DoTask(schedule);
 				}
 			}
 		}
@@ -472,7 +441,7 @@ namespace Kingdee.BOS.Schedule.Core
 				}
 				catch (Exception ex)
 				{
-					JobLog(string.Format(ResManager.LoadKDString("取帐套列表错误, 帐套Id:{0} ,账套名称:{2}, 帐套类别:{1}", "0021925030028628", SubSystemType.BOS, new object[0]), dataCenter.Id, dataCenter.DBType.ToString(), dataCenter.Name), ex);
+					JobLog(string.Format(ResManager.LoadKDString("取帐套列表错误, 帐套Id:{0} ,账套名称:{2}, 帐套类别:{1}", "0021925030028628", SubSystemType.BOS), dataCenter.Id, dataCenter.DBType.ToString(), dataCenter.Name), ex);
 				}
 			}
             JobLog("初始化执行计划 => end");
@@ -488,7 +457,7 @@ namespace Kingdee.BOS.Schedule.Core
 				}
 				catch (Exception ex)
 				{
-					JobLog(string.Format(ResManager.LoadKDString("帐套执行计划重置运行状态出错, 帐套Id:{0} ,账套名称:{2}, 帐套类别:{1}", "0021925030027973", SubSystemType.BOS, new object[0]), ctx.DBId,ctx.DatabaseType.ToString(),ctx.DataCenterName), ex);
+					JobLog(string.Format(ResManager.LoadKDString("帐套执行计划重置运行状态出错, 帐套Id:{0} ,账套名称:{2}, 帐套类别:{1}", "0021925030027973", SubSystemType.BOS), ctx.DBId,ctx.DatabaseType.ToString(),ctx.DataCenterName), ex);
 				}
 			}
 		}
@@ -498,11 +467,10 @@ namespace Kingdee.BOS.Schedule.Core
 			List<Kingdee.BOS.Core.Schedule> list = new List<Kingdee.BOS.Core.Schedule>();
 			JobLog("获取执行计划 => 开始");
 			List<DataCenter> dataCenters = GetDataCenters();
-			List<DataCenter> list2 = dataCenters.FindAll((DataCenter datacenter) => datacenter.RunTask);
-			if (list2.Count == 0)
+			List<DataCenter> runTaskDataCenters = dataCenters.FindAll(dataCenter => dataCenter.RunTask);
+			if (runTaskDataCenters.Count == 0)
 			{
-				string context = ResManager.LoadKDString("管理中心所有帐套没有启用执行计划任务", "0021925000007199", SubSystemType.BOS, new object[0]);
-				JobLog(context);
+				JobLog(ResManager.LoadKDString("管理中心所有帐套没有启用执行计划任务", "0021925000007199", SubSystemType.BOS));
 			}
 			JobLog("获取执行计划 => 获取到账套数：" + dataCenters.Count);
 			// Run states are reset only on the first scan after StartTask, because StartTask
@@ -526,11 +494,11 @@ namespace Kingdee.BOS.Schedule.Core
 				}
 				else
 				{
-					List<Kingdee.BOS.Core.Schedule> list3 = new List<Kingdee.BOS.Core.Schedule>();
+					List<Kingdee.BOS.Core.Schedule> dataCenterSchedules = new List<Kingdee.BOS.Core.Schedule>();
 					if (_contextList.ContainsKey(item.Id))
 					{
-						list3 = GetScheduleList(_contextList[item.Id], scheduleListProvider);
-						list.AddRange(list3);
+						dataCenterSchedules = GetScheduleList(_contextList[item.Id], scheduleListProvider);
+						list.AddRange(dataCenterSchedules);
 					}
 					else
 					{
@@ -538,16 +506,15 @@ namespace Kingdee.BOS.Schedule.Core
 						if (contextByDCId != null)
 						{
 							_contextList[item.Id] = contextByDCId;
-							list3 = GetScheduleList(contextByDCId, scheduleListProvider);
-							list.AddRange(list3);
+							dataCenterSchedules = GetScheduleList(contextByDCId, scheduleListProvider);
+							list.AddRange(dataCenterSchedules);
 						}
 						else
 						{
 							JobLog($"获取执行计划 => 帐套：{item.Id}，获取上下文失败，ctx = null");
 						}
 					}
-					string context = $"获取执行计划 => 帐套：{item.Id}，取到的执行计划数：{list3.Count}";
-					JobLog(context);
+					JobLog($"获取执行计划 => 帐套：{item.Id}，取到的执行计划数：{dataCenterSchedules.Count}");
 				}
 			}
 			return list;
@@ -639,9 +606,9 @@ namespace Kingdee.BOS.Schedule.Core
 					JobLog($"获取执行计划签到失败,账套：{ctx.DBId}；");
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				JobLog(string.Format(ResManager.LoadKDString("帐套扫描取执行计划出错, 帐套Id:{0} ,账套名称:{2}, 帐套类别:{1}", "002451030014416", SubSystemType.BOS, new object[0]), ctx.DBId, ctx.DatabaseType.ToString(), ctx.DataCenterName), ex2);
+				JobLog(string.Format(ResManager.LoadKDString("帐套扫描取执行计划出错, 帐套Id:{0} ,账套名称:{2}, 帐套类别:{1}", "002451030014416", SubSystemType.BOS), ctx.DBId, ctx.DatabaseType.ToString(), ctx.DataCenterName), ex);
 			}
 			return list;
 		}
@@ -662,7 +629,7 @@ namespace Kingdee.BOS.Schedule.Core
 				// callers receive an empty list instead of null.
 				if (managementDataCenterContext == null)
 				{
-					throw new KDException("####", ResManager.LoadKDString("获取管理中心上下文失败！可能数据管理中心正在创建或者已经删除！", "002451030014419", SubSystemType.BOS, new object[0]));
+					throw new KDException("####", ResManager.LoadKDString("获取管理中心上下文失败！可能数据管理中心正在创建或者已经删除！", "002451030014419", SubSystemType.BOS));
 				}
 				return dataCenterService.GetDataCentersFromMC(managementDataCenterContext, Context.DataBaseCategory.AllDataBase, null);
 			}
@@ -698,9 +665,8 @@ namespace Kingdee.BOS.Schedule.Core
 			}
 		}
 
-		private void DoTask(Kingdee.BOS.Core.Schedule scheduleObj)
+		private void DoTask(Kingdee.BOS.Core.Schedule schedule)
 		{
-			Kingdee.BOS.Core.Schedule schedule = scheduleObj;
 			DateTime now = DateTime.Now;
 			DateTime executeTime = schedule.ExecuteTime;
 			try
@@ -710,7 +676,7 @@ namespace Kingdee.BOS.Schedule.Core
 			catch (Exception ex)
 			{
 				WriteErrorLog(schedule, executeTime, now, DateTime.Now, $" Message:{ex.Message} \r\n StackTrace:{ex.StackTrace}");
-				JobLog(string.Format(ResManager.LoadKDString("执行计划执行出错, 帐套Id:{0} 帐套名称: {3}, 执行计划Id:{1}, 执行时间:{2}", "002451030014425", SubSystemType.BOS, new object[0]), schedule.Context.DBId, schedule.ScheduleId, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), schedule.Context.DataCenterName),ex);
+				JobLog(string.Format(ResManager.LoadKDString("执行计划执行出错, 帐套Id:{0} 帐套名称: {3}, 执行计划Id:{1}, 执行时间:{2}", "002451030014425", SubSystemType.BOS), schedule.Context.DBId, schedule.ScheduleId, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), schedule.Context.DataCenterName),ex);
 			}
 			finally
 			{
@@ -768,32 +734,32 @@ namespace Kingdee.BOS.Schedule.Core
 
         private DateTime? GetScheduleNextExecuteTime(Kingdee.BOS.Core.Schedule schedule)
         {
-            DateTime? nullable = null;
+            DateTime? nextTime = null;
             // The next time is one interval after the previous planned ExecuteTime, not after now.
             // This keeps a steady rhythm. For example, 10:00 every 30 minutes run late at 10:07
             // gives 10:30.
             switch (schedule.ExecuteIntervalUnit)
             {
                 case ExecuteIntervalUnit.Minute:
-                    nullable = new DateTime?(schedule.ExecuteTime.AddMinutes((double)schedule.ExecuteInterval));
+                    nextTime = schedule.ExecuteTime.AddMinutes(schedule.ExecuteInterval);
                     break;
 
                 case ExecuteIntervalUnit.Day:
-                    nullable = new DateTime?(schedule.ExecuteTime.AddDays((double)schedule.ExecuteInterval));
+                    nextTime = schedule.ExecuteTime.AddDays(schedule.ExecuteInterval);
                     break;
 
                 case ExecuteIntervalUnit.Week:
-                    nullable = new DateTime?(schedule.ExecuteTime.AddDays((double)(schedule.ExecuteInterval * 7)));
+                    nextTime = schedule.ExecuteTime.AddDays(schedule.ExecuteInterval * 7);
                     break;
 
                 case ExecuteIntervalUnit.Month:
                     // AddMonths clamps to the last day of the month, so Jan 31 plus one month
                     // gives Feb 28 (or 29), and later steps start from that earlier day.
-                    nullable = new DateTime?(schedule.ExecuteTime.AddMonths(schedule.ExecuteInterval));
+                    nextTime = schedule.ExecuteTime.AddMonths(schedule.ExecuteInterval);
                     break;
 
                 case ExecuteIntervalUnit.Year:
-                    nullable = new DateTime?(schedule.ExecuteTime.AddYears(schedule.ExecuteInterval));
+                    nextTime = schedule.ExecuteTime.AddYears(schedule.ExecuteInterval);
                     break;
 
                 case ExecuteIntervalUnit.CRONTriggerExpression:
@@ -801,55 +767,52 @@ namespace Kingdee.BOS.Schedule.Core
                     {
                         // The cron result is a DateTimeOffset. DateTime then ToLocalTime converts
                         // it to the local clock used for every comparison here.
-                        DateTimeOffset? nextValidTimeAfter = schedule.CronExpression.GetNextValidTimeAfter(new DateTimeOffset?(schedule.ExecuteTime));
+                        DateTimeOffset? nextValidTimeAfter = schedule.CronExpression.GetNextValidTimeAfter(schedule.ExecuteTime);
                         if (nextValidTimeAfter.HasValue)
                         {
-                            DateTimeOffset value = nextValidTimeAfter.Value;
-                            nullable = new DateTime?(value.DateTime.ToLocalTime());
+                            nextTime = nextValidTimeAfter.Value.DateTime.ToLocalTime();
                         }
                     }
                     break;
             }
-            if (nullable.HasValue)
+            if (nextTime.HasValue)
             {
-                DateTime? dateTime = nullable;
-                DateTime now = DateTime.Now;
                 // If the computed time is already past, for example after downtime, skip ahead
                 // instead of running once for every missed slot.
-                if (dateTime.HasValue && dateTime.GetValueOrDefault() < now)
+                if (nextTime.Value < DateTime.Now)
                 {
-                    nullable = GetRealNextTime(nullable.Value, schedule);
+                    nextTime = GetRealNextTime(nextTime.Value, schedule);
                 }
             }
-            return nullable;
+            return nextTime;
         }
 
         private DateTime? GetRealNextTime(DateTime nextTime, Kingdee.BOS.Core.Schedule schedule)
         {
-            int num = 0;
-            int num2 = 0;
+            int intervalMinutes = 0;
+            int intervalMonths = 0;
             switch (schedule.ExecuteIntervalUnit)
             {
                 case ExecuteIntervalUnit.Minute:
-                    num = schedule.ExecuteInterval;
+                    intervalMinutes = schedule.ExecuteInterval;
                     break;
 
                 case ExecuteIntervalUnit.Day:
-                    num = (schedule.ExecuteInterval * 24) * 60;
+                    intervalMinutes = schedule.ExecuteInterval * 24 * 60;
                     break;
 
                 case ExecuteIntervalUnit.Week:
-                    num = ((schedule.ExecuteInterval * 7) * 24) * 60;
+                    intervalMinutes = schedule.ExecuteInterval * 7 * 24 * 60;
                     break;
 
                 case ExecuteIntervalUnit.Month:
                     // Months and years catch up by the plan's own ExecuteInterval: that many months,
                     // or that many times 12 months.
-                    num2 = schedule.ExecuteInterval;
+                    intervalMonths = schedule.ExecuteInterval;
                     break;
 
                 case ExecuteIntervalUnit.Year:
-                    num2 = schedule.ExecuteInterval * 12;
+                    intervalMonths = schedule.ExecuteInterval * 12;
                     break;
 
                 case ExecuteIntervalUnit.CRONTriggerExpression:
@@ -857,27 +820,26 @@ namespace Kingdee.BOS.Schedule.Core
                     {
                         // Cron catch-up takes the next fire time after now rather than replaying
                         // slots that were missed.
-                        DateTimeOffset? nextValidTimeAfter = schedule.CronExpression.GetNextValidTimeAfter(new DateTimeOffset?(DateTime.Now));
+                        DateTimeOffset? nextValidTimeAfter = schedule.CronExpression.GetNextValidTimeAfter(DateTime.Now);
                         if (nextValidTimeAfter.HasValue)
                         {
-                            DateTimeOffset value = nextValidTimeAfter.Value;
-                            return new DateTime?(value.DateTime.ToLocalTime());
+                            return nextValidTimeAfter.Value.DateTime.ToLocalTime();
                         }
                     }
                     break;
             }
-            if (num > 0)
+            if (intervalMinutes > 0)
             {
                 double totalMinutes = DateTime.Now.Subtract(nextTime).TotalMinutes;
                 // Missed whole intervals are skipped by rounding up. For example, next=10:00,
                 // now=10:47, interval 30 gives 47/30=1.57, rounded up to 2, so 11:00. If now
                 // equals nextTime exactly, the result is nextTime.
-                double num3 = Math.Ceiling((double)(totalMinutes / num));
-                return new DateTime?(nextTime.AddMinutes(num3 * num));
+                double missedIntervals = Math.Ceiling(totalMinutes / intervalMinutes);
+                return nextTime.AddMinutes(missedIntervals * intervalMinutes);
             }
-            if (num2 > 0)
+            if (intervalMonths > 0)
             {
-                return new DateTime?(GetRecursiveNextTime(nextTime, num2));
+                return GetRecursiveNextTime(nextTime, intervalMonths);
             }
             // An unknown unit, or a cron that gives no next time, returns null, and
             // AddScheduleList then keeps the old ExecuteTime.
@@ -977,7 +939,6 @@ namespace Kingdee.BOS.Schedule.Core
                     if (queue != null)
                     {
                         queue.Clear();
-                        queue = null;
                     }
                 }
                 _executeQueue.Clear();
@@ -999,13 +960,13 @@ namespace Kingdee.BOS.Schedule.Core
             }
             catch (Exception ex)
             {
-                JobLog(ResManager.LoadKDString("取消签到发生异常。", "0021925000005764", SubSystemType.BOS, new object[0]), ex);
+                JobLog(ResManager.LoadKDString("取消签到发生异常。", "0021925000005764", SubSystemType.BOS), ex);
             }
         }
-        private void JobLog(params object[] paramss)
+        private void JobLog(params object[] args)
         {
             string strLog = string.Empty;
-            foreach (object obj in paramss)
+            foreach (object obj in args)
             {
                 if (obj is string)
                 {
