@@ -263,12 +263,9 @@ namespace Kingdee.BOS.Schedule.Core
 
         private List<Item> GetFlowAndStorageData(string domains, DateTime beginDate, DateTime endDate, Enu_FSUsedUpdateType type)
         {
-            // domains is already comma-joined, so this wraps it as a single element and joins it
-            // back unchanged.
-            string[] arrDomains = new string[] { domains };
             var param = new
             {
-                domainUniqueCodes = string.Join(",", arrDomains),
+                domainUniqueCodes = domains,
                 searchType = type == Enu_FSUsedUpdateType.UpdateAll ? "sum" : "detail",
                 beginDate = beginDate.ToString("yyyy-MM-dd"),
                 endDate = endDate.ToString("yyyy-MM-dd"),
@@ -293,13 +290,13 @@ namespace Kingdee.BOS.Schedule.Core
             }
 
             // Only code "-1" counts as failure. Any other code goes on to read data.
-            if (((Dictionary<string, object>)model)["code"].GetString() == "-1")
+            if (model["code"].GetString() == "-1")
             {
                 Logger.Error(_logTitle, $"调用接口返回失败,请求参数:{requestJson}, url:{_getDataUrl}, 返回结果:{json}");
                 return null;
             }
 
-            var lstData = ((Dictionary<string, object>)model)["data"].GetString().DeserializeObject<List<Item>>();
+            var lstData = model["data"].GetString().DeserializeObject<List<Item>>();
             if (lstData.IsEmpty())
             {
                 Logger.Info(_logTitle, $"返回data为空,请求参数:{requestJson}, url:{_getDataUrl}, 返回结果:{json}");
@@ -315,12 +312,12 @@ namespace Kingdee.BOS.Schedule.Core
             // or the sign will not verify.
             string parameters = $"appId={_appId}&nonce={timestamp}&type={_type}";
 
-            string parameters2 = $"{parameters}&secret={_appSecret}";
+            string parametersWithSecret = $"{parameters}&secret={_appSecret}";
 
             // The sign is the lowercase-hex MD5 of the whole parameter string, secret included, in
             // upper case. The secret is sent only inside the hash. The nonce is the current
             // millisecond timestamp.
-            var md5string = this.MD5(parameters2.ToUpperInvariant());
+            var md5string = this.MD5(parametersWithSecret.ToUpperInvariant());
             string requestString = $"{parameters}&sign={md5string}";
 
             return PostData(url, requestString);
@@ -350,8 +347,7 @@ namespace Kingdee.BOS.Schedule.Core
             {
                 var encoding = Encoding.UTF8;
                 byte[] postData = encoding.GetBytes(data);
-                var result = this.ExecutePost(url, postData, contentType, timeout);
-                return result;
+                return this.ExecutePost(url, postData, contentType, timeout);
             }
             catch (Exception ex)
             {
@@ -364,8 +360,7 @@ namespace Kingdee.BOS.Schedule.Core
 
         private string ExecutePost(string url, byte[] data, String contentType, int timeout)
         {
-            var pagetxt = HttpUtil.Execute<string>(url, HttpMethod.Post, null, contentType, timeout, data);
-            return pagetxt;
+            return HttpUtil.Execute<string>(url, HttpMethod.Post, null, contentType, timeout, data);
         }
 
         private decimal Convert2GB(long kSize)
@@ -413,10 +408,10 @@ namespace Kingdee.BOS.Schedule.Core
             Instance.Dispose();
         }
 
-        private void JobLog(params object[] paramss)
+        private void JobLog(params object[] args)
         {
             string paramStr = string.Empty;
-            foreach (object param in paramss)
+            foreach (object param in args)
             {
                 // A string replaces what was built before, while an exception appends to it. So a
                 // message placed before an exception is kept along with the exception details.

@@ -22,7 +22,7 @@ namespace Kingdee.BOS.Schedule.Core
     {
         public static readonly FullTextSearchJob Instance = new FullTextSearchJob();
         private Timer _scanTimer;
-        private Timer _excuteTimer;
+        private Timer _executeTimer;
         private bool _isStop;
         private ConcurrentQueue<MetaDTSTask> _metaDtsTasks;
         private ConcurrentQueue<DataDTSTask> _dataDtsTasks;
@@ -68,11 +68,11 @@ namespace Kingdee.BOS.Schedule.Core
                 if (!_enableNLPJob) { return; }
 
                 JobLog("start Job");
-                Thread thread = new Thread(ScanTimer_Callback);
-                thread.Start();
+                Thread scanThread = new Thread(ScanTimer_Callback);
+                scanThread.Start();
 
-                Thread thread2 = new Thread(ExecuteTimer_Callback);
-                thread2.Start();
+                Thread executeThread = new Thread(ExecuteTimer_Callback);
+                executeThread.Start();
             }
             catch(Exception ex)
             {
@@ -188,27 +188,27 @@ namespace Kingdee.BOS.Schedule.Core
                         dtsTask.LogInfos = new List<DTSLogInfo>();
                         // Log entries are sent in batches of 200. For example, 450 entries make 2
                         // full batches plus 1 remainder, so the calls carry 200, 200 and 50
-                        // entries. Exactly 400 entries give num2 = 0 and two calls of 200.
+                        // entries. Exactly 400 entries give no remainder and two calls of 200.
                         int size = 200;
 
                         if (result.LogInfos.Count > size)
                         {
-                            int num = result.LogInfos.Count / size;
-                            int num2;
+                            int fullBatches = result.LogInfos.Count / size;
+                            int remainderBatch;
                             if (result.LogInfos.Count % size == 0)
                             {
-                                num2 = 0;
+                                remainderBatch = 0;
                             }
                             else
                             {
-                                num2 = 1;
+                                remainderBatch = 1;
                             }
 
-                            int num3 = num + num2;
-                            for (int i = 0; i < num3; i++)
+                            int batchCount = fullBatches + remainderBatch;
+                            for (int i = 0; i < batchCount; i++)
                             {
                                 int count;
-                                if (i != num3 - 1)
+                                if (i != batchCount - 1)
                                 {
                                     count = size;
                                 }
@@ -216,7 +216,7 @@ namespace Kingdee.BOS.Schedule.Core
                                 {
                                     // The last batch takes whatever the full batches left over,
                                     // which is between 1 and 200 entries.
-                                    count = result.LogInfos.Count - (num3 - 1) * size;
+                                    count = result.LogInfos.Count - (batchCount - 1) * size;
                                 }
 
                                 dtsTask.LogInfos = result.LogInfos.GetRange(i * size, count);
@@ -270,7 +270,7 @@ namespace Kingdee.BOS.Schedule.Core
                 Context context = service.GetManagementDataCenterContext();
                 if (context == null)
                 {
-                    throw new KDException("####", ResManager.LoadKDString("获取管理中心上下文失败！可能数据管理中心正在创建或者已经删除！", "002451030014419", Resource.SubSystemType.SYSTEM, new object[0]));
+                    throw new KDException("####", ResManager.LoadKDString("获取管理中心上下文失败！可能数据管理中心正在创建或者已经删除！", "002451030014419", Resource.SubSystemType.SYSTEM));
                 }
 
                 return service.GetDataCentersFromMC(context);
@@ -324,10 +324,10 @@ namespace Kingdee.BOS.Schedule.Core
         /// Only the last string argument is kept, because each string replaces the text. Exception
         /// details are appended after it.
         /// </summary>
-        private void JobLog(params object[] paramss)
+        private void JobLog(params object[] args)
         {
             string text = string.Empty;
-            foreach (object obj in paramss)
+            foreach (object obj in args)
             {
                 if (obj is string)
                 {
