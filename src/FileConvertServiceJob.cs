@@ -125,11 +125,11 @@ namespace Kingdee.BOS.Schedule.Core
         /// <summary>
         /// 转换
         /// </summary>
-        /// <param name="converType">转换类型 0线型</param>
+        /// <param name="convertType">转换类型 0线型</param>
         /// <param name="sourceFilePath"></param>
         /// <param name="targetFilePath"></param>
         /// <returns></returns>
-        public FileServiceResult Convert(int converType, string sourceFilePath, string targetFilePath)
+        public FileServiceResult Convert(int convertType, string sourceFilePath, string targetFilePath)
         {
             FileServiceResult result = new FileServiceResult();
             result.Success = true;
@@ -137,7 +137,7 @@ namespace Kingdee.BOS.Schedule.Core
             DocumentType documentType = DocumentTypeHelper.GetDocumentType(extension);
             IFileConverter converter;
             string message;
-            switch(converType)
+            switch(convertType)
             {
                 case 0:
                     converter = DocumentConvertHelper.GetDocumentConverter(documentType);
@@ -166,10 +166,10 @@ namespace Kingdee.BOS.Schedule.Core
             }
             return result;
         }
-        private void JobLog(params object[] paramss)
+        private void JobLog(params object[] args)
         {
             StringBuilder str = new StringBuilder();
-            foreach (object p in paramss)
+            foreach (object p in args)
             {
                 if (p is string)
                 {

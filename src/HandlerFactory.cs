@@ -13,8 +13,6 @@ namespace Kingdee.BOS.Schedule.Core
     {
         public static HttpHandlerBase CreateHandler(HttpListenerContext ctx)
         {
-            HttpHandlerBase handler = null;
-
             if (ctx.Request.Url.AbsolutePath.EndsWith(".kcapi", StringComparison.CurrentCultureIgnoreCase))
             {
                 return GetHandler<ReqHandler>();
@@ -26,7 +24,7 @@ namespace Kingdee.BOS.Schedule.Core
             {
                 return GetHandler<ZipHandler>();
             }
-            return handler;
+            return null;
         }
 
         private static IDictionary<Type, HttpHandlerBase> instances = new ConcurrentDictionary<Type, HttpHandlerBase>();
@@ -40,7 +38,7 @@ namespace Kingdee.BOS.Schedule.Core
         {
             // This is null for any class T, so it matters only if neither branch assigns a
             // handler.
-            HttpHandlerBase handler = (HttpHandlerBase)default(T);
+            HttpHandlerBase handler = default(T);
 
             if (instances.ContainsKey(typeof(T)))
             {
@@ -59,7 +57,7 @@ namespace Kingdee.BOS.Schedule.Core
                 }
                 else
                 {
-                    handler = (HttpHandlerBase)Activator.CreateInstance<T>();
+                    handler = Activator.CreateInstance<T>();
                     instances.Add(typeof(T), handler);
                 }
             }

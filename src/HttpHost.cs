@@ -43,10 +43,10 @@ namespace Kingdee.BOS.Schedule.Core
         {
             try
             {
-                if (listerner!=null)
+                if (listener!=null)
                 {
-                    listerner.Stop();
-                    listerner.Close();
+                    listener.Stop();
+                    listener.Close();
                 }
                
                 Console.WriteLine("HttpHost Stopped");
@@ -60,20 +60,20 @@ namespace Kingdee.BOS.Schedule.Core
 
         }
 
-        private static HttpListener listerner;
+        private static HttpListener listener;
 
         private static void WaitForRequest()
         {
             string scheme = KDConfiguration.Current.HttpServerScheme;
             int port = KDConfiguration.Current.FileConvertServiceJobPort;
-            string[] prefixs = new string[] { string.Format("{0}://localhost:{1}/", scheme, port), string.Format("{0}://127.0.0.1:{1}/", scheme, port) };
+            string[] prefixes = new string[] { string.Format("{0}://localhost:{1}/", scheme, port), string.Format("{0}://127.0.0.1:{1}/", scheme, port) };
 
-            listerner = new HttpListener();
-            foreach (string prefix in prefixs)
+            listener = new HttpListener();
+            foreach (string prefix in prefixes)
             {
-                listerner.Prefixes.Add(prefix);
+                listener.Prefixes.Add(prefix);
             }
-            listerner.Start();
+            listener.Start();
 
 
             //添加cert
@@ -86,9 +86,8 @@ namespace Kingdee.BOS.Schedule.Core
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(certName))
             {
                 int length = (int)stream.Length;
-                byte[] buffer = new byte[length];
-                length = stream.Read(buffer, 0, length);
-                byte[] certBytes = buffer;
+                byte[] certBytes = new byte[length];
+                length = stream.Read(certBytes, 0, length);
                 // A new array is never null, so this branch cannot run. A missing resource would
                 // instead fail on stream.Length.
                 if (certBytes == null)
@@ -134,15 +133,15 @@ namespace Kingdee.BOS.Schedule.Core
                 }
             }
             
-            Logger.Info(SubSystemType.SYSTEM.ToString(), string.Format("WebServer Start Successed with:{0}", string.Join(",", prefixs)));
+            Logger.Info(SubSystemType.SYSTEM.ToString(), string.Format("WebServer Start Successed with:{0}", string.Join(",", prefixes)));
 
             while (true)
             {
                 try
                 {
-                    if (listerner != null && listerner.IsListening)
+                    if (listener != null && listener.IsListening)
                     {
-                        var ctx = listerner.GetContext();
+                        var ctx = listener.GetContext();
                         // The counter is not incremented atomically, and a request reads its
                         // current value later, so sequence numbers in logs may repeat or skip.
                         reqCount++;
