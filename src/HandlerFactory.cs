@@ -13,7 +13,7 @@ namespace Kingdee.BOS.Schedule.Core
     {
         public static HttpHandlerBase CreateHandler(HttpListenerContext ctx)
         {
-            if (ctx.Request.Url.AbsolutePath.EndsWith(".kcapi", StringComparison.CurrentCultureIgnoreCase))
+            if (ctx.Request.Url.AbsolutePath.EndsWith(ReqHandler._SUFFIX, StringComparison.CurrentCultureIgnoreCase))
             {
                 return GetHandler<ReqHandler>();
             }
